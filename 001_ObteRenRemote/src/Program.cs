@@ -230,6 +230,100 @@ namespace ObteRen.Remote
         {var u=new UriBuilder(new Uri(origin,path));u.Scheme=origin.Scheme=="https"?"wss":"ws";return u.Uri;}
     }
 
+    /// <summary>
+    /// One run of the screen tunnel. The customer's side (share) starts the VNC server named in
+    /// App.config on a free loopback port, connects to it and carries its stream over the
+    /// session's customer tunnel socket. The technician's side listens on a free loopback port,
+    /// opens the technician tunnel socket with its ticket, starts the configured viewer on that
+    /// port and carries the viewer's stream until the viewer closes.
+    /// </summary>
+    public sealed class DesktopTunnel : IDisposable
+    {
+        private readonly CancellationTokenSource cancel;
+        private readonly object traceGate=new object();
+        private Process process;
+        private long bytes;
+        public long BytesTransferred=>Interlocked.Read(ref bytes);
+        public string TraceFile{get;}
+        public DesktopTunnel(CancellationToken ct)
+        {
+            cancel=CancellationTokenSource.CreateLinkedTokenSource(ct);
+            TraceFile=Path.Combine(Path.GetTempPath(),"ObteRen.Remote","tunnel-"+DateTime.Now.ToString("yyyyMMdd-HHmmss-fff")+"-"+Guid.NewGuid().ToString("N").Substring(0,6)+".log");
+        }
+        public async Task Run(Uri origin,string sessionId,string token,bool share,Action onConnected,bool viewer,bool elevated,RfbPolicy policy)
+        {
+            var ct=cancel.Token;
+            using(var ws=new ClientWebSocket())
+            {
+                ws.Options.SetRequestHeader("Authorization","Bearer "+token);
+                ws.Options.KeepAliveInterval=TimeSpan.FromSeconds(20);
+                TcpClient tcp;
+                if(share)
+                {
+                    var probe=new TcpListener(IPAddress.Loopback,0);probe.Start();int port=((IPEndPoint)probe.LocalEndpoint).Port;probe.Stop();
+                    Start("VncServer","VncServerArgs",port,elevated);
+                    tcp=await ConnectLocal(port,ct);
+                    Trace("VNC server reached on port "+port);
+                    await ws.ConnectAsync(Wire.WebSocketUri(origin,"api/sessions/"+sessionId+"/tunnel/customer"),ct);
+                }
+                else
+                {
+                    var listener=new TcpListener(IPAddress.Loopback,0);listener.Start();
+                    try
+                    {
+                        await ws.ConnectAsync(Wire.WebSocketUri(origin,"api/sessions/"+sessionId+"/tunnel/technician"),ct);
+                        int port=((IPEndPoint)listener.LocalEndpoint).Port;
+                        if(viewer)Start("VncViewer","VncViewerArgs",port,false);
+                        var accept=listener.AcceptTcpClientAsync();
+                        // The wait ends early when the viewer quits before it connects.
+                        while(!accept.IsCompleted)
+                        {
+                            if(process!=null&&process.HasExited)throw new InvalidOperationException("Viewer đã thoát trước khi kết nối.");
+                            await Task.WhenAny(accept,Task.Delay(250,ct));ct.ThrowIfCancellationRequested();
+                        }
+                        tcp=await accept;
+                        Trace("viewer connected on port "+port);
+                    }
+                    finally{listener.Stop();}
+                }
+                onConnected?.Invoke();
+                await Wire.CopyTunnel(tcp,ws,ct,Trace,policy,n=>Interlocked.Add(ref bytes,n));
+            }
+        }
+        private void Start(string fileKey,string argsKey,int port,bool elevated)
+        {
+            string file=System.Configuration.ConfigurationManager.AppSettings[fileKey];
+            if(string.IsNullOrWhiteSpace(file))throw new InvalidOperationException("Chưa cấu hình "+fileKey+".");
+            string args=string.Format(System.Configuration.ConfigurationManager.AppSettings[argsKey]??"{0}",port);
+            // runas is Windows' elevation (UAC) prompt, which needs the shell to start the program.
+            var info=new ProcessStartInfo(file,args){UseShellExecute=elevated};
+            if(elevated)info.Verb="runas";
+            Trace("start "+file+" "+args+(elevated?" (runas)":""));
+            process=Process.Start(info);
+        }
+        private async Task<TcpClient> ConnectLocal(int port,CancellationToken ct)
+        {
+            // The server needs a moment to listen; it gets 15 s unless it exits first.
+            for(var until=DateTime.UtcNow.AddSeconds(15);;)
+            {
+                var tcp=new TcpClient();
+                try{await tcp.ConnectAsync(IPAddress.Loopback,port);return tcp;}
+                catch(SocketException){tcp.Close();if(DateTime.UtcNow>until||(process!=null&&process.HasExited))throw new InvalidOperationException("Không kết nối được VNC server.");}
+                await Task.Delay(200,ct);
+            }
+        }
+        private void Trace(string line)
+        {
+            lock(traceGate){try{Directory.CreateDirectory(Path.GetDirectoryName(TraceFile));File.AppendAllText(TraceFile,DateTime.Now.ToString("HH:mm:ss.fff")+" "+line+Environment.NewLine);}catch{}}
+        }
+        public void Dispose()
+        {
+            try{cancel.Cancel();}catch{}
+            var p=process;process=null;
+            if(p!=null){try{if(!p.HasExited)p.Kill();}catch{}p.Dispose();}
+        }
+    }
+
     public sealed class Bootstrap{public string BaseUrl{get;set;} public string Invitation{get;set;}}
     public sealed class SessionInfo
         { public string Id{get;set;} public string SessionKey{get;set;} public string Label{get;set;} public string Technician{get;set;} public string State{get;set;} public string ExpiresUtc{get;set;} public bool Consent{get;set;} public bool CustomerReady{get;set;} public bool ControlReady{get;set;} public bool ScreenActive{get;set;} public bool ClipboardAllowed{get;set;} public string MachineName{get;set;} }
