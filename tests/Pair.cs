@@ -38,13 +38,13 @@ namespace ObteRen.Remote.Tests
         /// Signs in, creates a code, starts the customer's window with it and opens the control
         /// channel on the technician's side.
         /// </summary>
-        public static Pair Joined()
+        public static Pair Joined(Func<string, string> argument = null)
         {
             var pair = SignedIn();
             Ui.Click(pair.Tech, "create");
             Ui.WaitFor(() => Ui.Field<TextBox>(pair.Tech, "sessionKeyBox").Text.Length == 6, "a new support code");
             pair.Key = Ui.Text(pair.Tech, "sessionKeyBox");
-            pair.StartCustomer(pair.Key);
+            pair.StartCustomer(argument == null ? pair.Key : argument(pair.Key));
             pair.Select();
             return pair;
         }
@@ -64,6 +64,17 @@ namespace ObteRen.Remote.Tests
             Ui.WaitFor(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == Key && ((SessionInfo)i.Tag).ControlReady), "the session in the queue", 30);
             Ui.Do(() => list.Items.Cast<ListViewItem>().First(i => i.Text == Key).Selected = true);
             Ui.WaitFor(() => Ui.Field<object>(Tech, "controlWs") != null, "the technician's control channel");
+        }
+
+        /// <summary>
+        /// The technician asks for screen control, the customer answers Yes, and the viewer opens
+        /// by itself on the shared desktop.
+        /// </summary>
+        public void Share(string button = "reqScreen", string question = "xin quyền xem màn hình")
+        {
+            Ui.Click(Tech, button);
+            Ui.Answer(question, "Yes");
+            Ui.WaitFor(() => Ui.Field<DesktopTunnel>(Tech, "tunnel")?.BytesTransferred > 1000, "the viewer to show the customer's desktop", 40);
         }
 
         public string TechStatus => Ui.Text(Tech, "status");

@@ -53,7 +53,15 @@ namespace ObteRen.Remote.Tests
 
         public static string Text(object owner, string name) => Run(() => Field<Control>(owner, name).Text);
 
-        public static void Click(object owner, string name) => Do(() => Field<Button>(owner, name).PerformClick());
+        /// <summary>
+        /// Posts the click, so that a dialog it opens does not block the test, and returns once the
+        /// click has run up to its first wait.
+        /// </summary>
+        public static void Click(object owner, string name)
+        {
+            Host.BeginInvoke(new Action(() => Field<Button>(owner, name).PerformClick()));
+            Do(() => { });
+        }
 
         /// <summary>
         /// Waits for a message box whose text contains the given words, presses the button with the

@@ -519,10 +519,12 @@ public sealed class SupportForm : Form {
   await StopScreenOnly(false);
   if(sessionCancel!=null){sessionCancel.Dispose();sessionCancel=null;}
   if(screenCancel!=null){screenCancel.Dispose();screenCancel=null;}
+  // A join that failed keeps its "Không kết nối được" status and badge.
+  bool joined=accepted!=null;
   await EndSessionOnServer();
   inSession=false;
   if(!IsDisposed){toggleInputBtn.Visible=false;pauseScreen.Visible=false;chatInput.Enabled=sendBtn.Enabled=sendFileBtn.Enabled=false;
-   SetBadge("ĐÃ KẾT THÚC",AiPalette.Muted);status.Text="Phiên đã kết thúc. Bạn có thể đóng cửa sổ này.";}
+   if(joined){SetBadge("ĐÃ KẾT THÚC",AiPalette.Muted);status.Text="Phiên đã kết thúc. Bạn có thể đóng cửa sổ này.";}}
  }
  /// <summary>
  /// accepted is swapped to null first, so /end is posted only once across EndAndClose and

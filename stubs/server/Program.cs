@@ -362,7 +362,8 @@ sealed class Session
 sealed class Store
 {
     public static readonly JsonSerializerOptions ReadOptions = new() { PropertyNameCaseInsensitive = true };
-    static readonly JsonSerializerOptions WriteOptions = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    static readonly JsonSerializerOptions WriteOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    static readonly JsonSerializerOptions FileOptions = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     readonly string accountsFile, outbox, masterKey;
     readonly List<Account> accounts;
     public readonly Dictionary<string, Session> Sessions = new();
@@ -414,7 +415,7 @@ sealed class Store
             var a = accounts.First(x => x.Username == username);
             a.Salt = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
             a.PasswordHash = Hash(a.Salt + password);
-            File.WriteAllText(accountsFile, JsonSerializer.Serialize(accounts, WriteOptions));
+            File.WriteAllText(accountsFile, JsonSerializer.Serialize(accounts, FileOptions));
         }
     }
     public void Mail(string to, string subject, string body)
