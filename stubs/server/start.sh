@@ -5,7 +5,8 @@ set -e
 cd "$(dirname "$0")"
 if [ ! -f certs/localhost.pem ]; then
   mkdir -p certs
-  openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=localhost" \
+  # A subject of its own, so that Mono finds this certificate and not one made before it.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=localhost/O=Remote Plus stand-in $(date +%s%N)" \
     -addext "subjectAltName=DNS:localhost" -keyout certs/localhost.key -out certs/localhost.pem 2>/dev/null
 fi
 # Mono checks server certificates against its own store.
