@@ -18,18 +18,28 @@ namespace ObteRen.Remote.Tests
         public SupportForm Customer;
         public string Key;
 
+        public static readonly string MasterKey = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(Path.Combine(Repo(), "stubs", "server", "appsettings.json")), "\"MasterKey\": \"([^\"]+)\"").Groups[1].Value;
+
+        /// <summary>
+        /// Fills the sign-in fields as typed and presses "Đăng nhập".
+        /// </summary>
+        public static void SignIn(TechnicianForm tech, string account, string secret, bool remember)
+        {
+            Ui.Do(() =>
+            {
+                Ui.Field<TextBox>(tech, "loginUser").Text = account;
+                Ui.Field<TextBox>(tech, "key").Text = secret;
+                Ui.Field<SmSwitch>(tech, "remember").Checked = remember;
+            });
+            Ui.Click(tech, "login");
+        }
+
         public static string Repo([System.Runtime.CompilerServices.CallerFilePath] string file = "") => Path.GetDirectoryName(Path.GetDirectoryName(file));
 
         public static Pair SignedIn()
         {
             var pair = new Pair { Tech = Ui.Run(() => { var f = new TechnicianForm(); f.Show(); return f; }) };
-            Ui.Do(() =>
-            {
-                Ui.Field<TextBox>(pair.Tech, "loginUser").Text = Account;
-                Ui.Field<TextBox>(pair.Tech, "key").Text = Password;
-                Ui.Field<SmSwitch>(pair.Tech, "remember").Checked = false;
-            });
-            Ui.Click(pair.Tech, "login");
+            SignIn(pair.Tech, Account, Password, false);
             Ui.WaitFor(() => Ui.Field<Button>(pair.Tech, "create").Enabled, "the technician's sign-in");
             return pair;
         }

@@ -137,12 +137,11 @@ namespace ObteRen.Remote.Tests
         public async Task ControlMessagesOverTheLimitAreRefused()
         {
             var joined = await Wire.Api<AcceptedSession>(Origin, "api/queue/join", null, new { label = "limit", machine = "test", protocol = 4 }, CancellationToken.None);
-            string master = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(Path.Combine(Pair.Repo(), "stubs", "server", "appsettings.json")), "\"MasterKey\": \"([^\"]+)\"").Groups[1].Value;
             using (var customerWs = new ClientWebSocket())
             using (var techWs = new ClientWebSocket())
             {
                 customerWs.Options.SetRequestHeader("Authorization", "Bearer " + joined.CustomerToken);
-                techWs.Options.SetRequestHeader("Authorization", "Bearer " + master);
+                techWs.Options.SetRequestHeader("Authorization", "Bearer " + Pair.MasterKey);
                 await customerWs.ConnectAsync(Wire.WebSocketUri(Origin, "api/sessions/" + joined.Id + "/control/customer"), CancellationToken.None);
                 await techWs.ConnectAsync(Wire.WebSocketUri(Origin, "api/sessions/" + joined.Id + "/control/technician"), CancellationToken.None);
                 var sendLock = new SemaphoreSlim(1, 1);

@@ -13,19 +13,6 @@ namespace ObteRen.Remote.Tests
     /// </summary>
     public class TechnicianJobTests
     {
-        private static readonly string MasterKey = Regex.Match(File.ReadAllText(Path.Combine(Pair.Repo(), "stubs", "server", "appsettings.json")), "\"MasterKey\": \"([^\"]+)\"").Groups[1].Value;
-
-        private static void SignIn(TechnicianForm tech, string account, string secret, bool remember)
-        {
-            Ui.Do(() =>
-            {
-                Ui.Field<TextBox>(tech, "loginUser").Text = account;
-                Ui.Field<TextBox>(tech, "key").Text = secret;
-                Ui.Field<SmSwitch>(tech, "remember").Checked = remember;
-            });
-            Ui.Click(tech, "login");
-        }
-
         private static void Tab(TechnicianForm tech, int index) => Ui.Do(() => Ui.Field<TabControl>(tech, "tabs").SelectedIndex = index);
 
         [Fact]
@@ -34,11 +21,11 @@ namespace ObteRen.Remote.Tests
             var pair = new Pair { Tech = Ui.Run(() => { var f = new TechnicianForm(); f.Show(); return f; }) };
             using (pair)
             {
-                SignIn(pair.Tech, "", MasterKey, false);
+                Pair.SignIn(pair.Tech, "", Pair.MasterKey, false);
                 Ui.WaitFor(() => Ui.Text(pair.Tech, "loginBadge").EndsWith("(Master Admin)"), "the Master Key sign-in");
                 Ui.Click(pair.Tech, "logout");
                 Ui.WaitFor(() => pair.TechStatus.StartsWith("Đã đăng xuất"), "the sign-out");
-                SignIn(pair.Tech, "", Pair.Account + ":" + Pair.Password, true);
+                Pair.SignIn(pair.Tech, "", Pair.Account + ":" + Pair.Password, true);
                 Ui.WaitFor(() => Ui.Text(pair.Tech, "loginBadge") == "Đang đăng nhập: Minh Khoa (KTV)", "the account:password sign-in");
                 Ui.Do(() => pair.Tech.Close());
                 pair.Tech = Ui.Run(() => { var f = new TechnicianForm(); f.Show(); return f; });
@@ -54,9 +41,9 @@ namespace ObteRen.Remote.Tests
             var pair = new Pair { Tech = Ui.Run(() => { var f = new TechnicianForm(); f.Show(); return f; }) };
             using (pair)
             {
-                SignIn(pair.Tech, Pair.Account, "  ", false);
+                Pair.SignIn(pair.Tech, Pair.Account, "  ", false);
                 Assert.Equal("Hãy nhập Mật khẩu hoặc Master Key.", pair.TechStatus);
-                SignIn(pair.Tech, Pair.Account, "sai-mat-khau", false);
+                Pair.SignIn(pair.Tech, Pair.Account, "sai-mat-khau", false);
                 Ui.WaitFor(() => pair.TechStatus == "Sai tài khoản hoặc mật khẩu.", "the refused sign-in");
                 Assert.False(Ui.Run(() => Ui.Field<Button>(pair.Tech, "create").Enabled));
             }
