@@ -96,6 +96,8 @@ namespace ObteRen.Remote.Tests
         {
             Ui.Do(() =>
             {
+                // A box left open by a failed test would hold up the next one.
+                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) { box.Close(); }
                 if (Customer != null && !Customer.IsDisposed) { Customer.Close(); }
                 if (Tech != null && !Tech.IsDisposed) { Tech.Close(); }
             });
