@@ -192,6 +192,7 @@ namespace ObteRen.Remote.Tests
                 foreach (var (old, next) in new[] { (Pair.Password, "MatKhauMoi#1"), ("MatKhauMoi#1", Pair.Password) })
                 {
                     Change(old, next, next);
+                    Ui.WaitFor(() => Ui.Field<Button>(pair.Tech, "changePassBtn").Enabled, "the button after the last change");
                     Ui.Click(pair.Tech, "changePassBtn");
                     Ui.Answer("Đã đổi mật khẩu thành công!", "OK");
                 }
