@@ -100,7 +100,7 @@ namespace ObteRen.Remote.Tests
                 Ui.WaitFor(() => Regex.IsMatch(pair.TechStatus, @"^Đang điều khiển · Ping \d+ ms · Lưu lượng [\d.,]+ KB/s"), "the telemetry in the status line", 30);
                 // Closing the viewer window ends the run; the customer's share starts again by itself.
                 Ui.Run(() => Ui.Field<System.Diagnostics.Process>(Ui.Field<DesktopTunnel>(pair.Tech, "tunnel"), "process")).Kill();
-                Ui.WaitFor(() => pair.TechStatus.StartsWith("Đã đóng cửa sổ Viewer"), "the viewer to close");
+                Ui.WaitFor(() => Ui.Field<DesktopTunnel>(pair.Tech, "tunnel") == null, "the viewer to close");
                 Ui.WaitFor(() => !Ui.Field<bool>(pair.Customer, "screenRunning"), "the customer's share to stop");
                 Ui.WaitFor(() => Ui.Field<bool>(pair.Customer, "screenRunning"), "the customer's share to start again", 30);
                 Ui.WaitFor(() => Ui.Field<Button>(pair.Tech, "openViewer").Enabled, "Mở Viewer", 30);
