@@ -247,14 +247,40 @@ namespace ObteRen.Remote.Tests
             {
                 foreach (Form form in new Form[] { pair.Customer, pair.Tech })
                 {
-                    var dark = Ui.Run(() => form.BackColor).ToArgb();
+                    var dark = Ui.Run(() => Palette(form));
+                    var before = Ui.Run(() => Colours(form));
                     Ui.Do(() => InvokeClick(form));
-                    var light = Ui.Run(() => form.BackColor).ToArgb();
-                    Assert.NotEqual(dark, light);
+                    var light = Ui.Run(() => Palette(form));
+                    var now = Ui.Run(() => Colours(form));
+                    // Each colour of the dark palette that a control wore is now the same shade of the light one.
+                    int Shade(int colour) => Array.IndexOf(dark, colour) is int i && i >= 0 ? light[i] : colour;
+                    Assert.Empty(before.Where(c => !now[c.Key].Equals((Shade(c.Value.Back), Shade(c.Value.Fore)))).Select(c => c.Key));
+                    // None wears a colour of the dark palette that the light one replaces.
+                    Assert.Empty(now.Where(c => dark.Except(light).Any(d => d == c.Value.Back || d == c.Value.Fore)).Select(c => c.Key));
                     Ui.Do(() => InvokeClick(form));
-                    Assert.Equal(dark, Ui.Run(() => form.BackColor).ToArgb());
+                    now = Ui.Run(() => Colours(form));
+                    Assert.Empty(before.Where(c => !now[c.Key].Equals(c.Value)).Select(c => c.Key));
                 }
             }
+        }
+
+        // The colours of the palette that the form's own assembly holds.
+        private static int[] Palette(Form form) => form.GetType().Assembly.GetType("ObteRen.Remote.AiPalette").GetProperties()
+            .Where(p => p.PropertyType == typeof(System.Drawing.Color)).Select(p => ((System.Drawing.Color)p.GetValue(null)).ToArgb()).ToArray();
+
+        // BackColor and ForeColor of each control and list item of the window (the console's queue title,
+        // chat tab page, chat box and history list among them), by their type and place in the walk.
+        private static System.Collections.Generic.Dictionary<string, (int Back, int Fore)> Colours(Form form)
+        {
+            var all = new System.Collections.Generic.Dictionary<string, (int, int)>();
+            void Walk(Control c)
+            {
+                all[c.GetType().Name + "#" + all.Count] = (c.BackColor.ToArgb(), c.ForeColor.ToArgb());
+                if (c is ListView list) { foreach (ListViewItem item in list.Items) { all["ListViewItem#" + all.Count] = (item.BackColor.ToArgb(), item.ForeColor.ToArgb()); } }
+                foreach (Control x in c.Controls) { Walk(x); }
+            }
+            Walk(form);
+            return all;
         }
 
         private static void InvokeClick(Form form)
