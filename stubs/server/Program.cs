@@ -207,13 +207,19 @@ api.Map("/sessions/{id}/control/{side}", async (HttpContext c, string id, string
     lock (store) { store.Sweep(); store.Sessions.TryGetValue(id, out s); }
     if (s == null || s.Ended || !s.Accepted) return NotFound();
     bool customer = side == "customer";
-    if (customer ? !store.IsCustomer(c, s) : side != "technician" || store.Tech(c) == null) return Unauthorized();
+    var tech = customer ? null : store.Tech(c);
+    if (customer ? !store.IsCustomer(c, s) : side != "technician" || tech == null) return Unauthorized();
     if (!c.WebSockets.IsWebSocketRequest) return Err(400, "Cần kết nối WebSocket.");
     var peer = new Peer(await c.WebSockets.AcceptWebSocketAsync());
     Peer? old;
     Dictionary<string, string>? sysinfo;
-    // One control socket a side: a new one (a reconnect) replaces the old.
-    lock (store) { old = customer ? s.CustomerControl : s.TechControl; if (customer) s.CustomerControl = peer; else s.TechControl = peer; sysinfo = s.Sysinfo; }
+    // One control socket a side: a new one (a reconnect) replaces the old. A queue session gets the
+    // technician whose account opens it first; a Master Key has no account name.
+    lock (store)
+    {
+        old = customer ? s.CustomerControl : s.TechControl; if (customer) s.CustomerControl = peer; else s.TechControl = peer; sysinfo = s.Sysinfo;
+        if (tech != null && tech.Username != "" && s.Technician == "Hàng đợi") s.Technician = tech.DisplayName;
+    }
     if (old != null) await old.Close();
     if (!customer && sysinfo != null) await peer.SendText(Store.Json(new Message { Type = "sysinfo", From = "customer", Data = sysinfo }));
     try
