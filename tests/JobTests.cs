@@ -13,6 +13,7 @@ namespace ObteRen.Remote.Tests
     /// <summary>
     /// One test a job of ../shared/JOBS.md, through both forms against the stand-in server.
     /// </summary>
+    [Collection("Server")]
     public class JobTests
     {
         private static string TempFile(string name, string content = null)

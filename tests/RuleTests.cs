@@ -120,6 +120,7 @@ namespace ObteRen.Remote.Tests
         }
     }
 
+    [Collection("Server")]
     public class ApiTests
     {
         private static readonly Uri Origin = Wire.ConfiguredOrigin();

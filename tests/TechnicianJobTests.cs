@@ -11,6 +11,7 @@ namespace ObteRen.Remote.Tests
     /// <summary>
     /// The technician's jobs of ../shared/JOBS.md, through TechnicianForm against the stand-in server.
     /// </summary>
+    [Collection("Server")]
     public class TechnicianJobTests
     {
         private static void Tab(TechnicianForm tech, int index) => Ui.Do(() => Ui.Field<TabControl>(tech, "tabs").SelectedIndex = index);

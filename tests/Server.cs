@@ -1,0 +1,49 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Threading;
+using Xunit;
+
+namespace ObteRen.Remote.Tests
+{
+    /// <summary>
+    /// The stand-in server for the tests that talk to it. One that already answers is used and left
+    /// running; else stubs/server/start.sh starts one on a copy of accounts.json (the tests change and
+    /// reset passwords), and it is stopped when those tests end.
+    /// </summary>
+    public sealed class Server : IDisposable
+    {
+        private readonly Process started;
+
+        public Server()
+        {
+            if (Answers()) { return; }
+            string accounts = Path.Combine(Path.GetTempPath(), "remoteplus-tests", Guid.NewGuid().ToString("N"), "accounts.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(accounts));
+            File.Copy(Path.Combine(Pair.Repo(), "stubs", "server", "accounts.json"), accounts);
+            started = Process.Start(new ProcessStartInfo("bash", "stubs/server/start.sh --AccountsFile \"" + accounts + "\"") { WorkingDirectory = Pair.Repo(), UseShellExecute = false });
+            for (int i = 0; !Answers(); i++)
+            {
+                if (started.HasExited || i > 300) { throw new InvalidOperationException("The stand-in server did not start."); }
+                Thread.Sleep(500);
+            }
+        }
+
+        private static bool Answers()
+        {
+            try { using (var web = new WebClient()) { web.DownloadString(new Uri(Wire.ConfiguredOrigin(), "api/health")); } return true; }
+            catch (WebException) { return false; }
+        }
+
+        public void Dispose()
+        {
+            if (started == null) { return; }
+            started.Kill();
+            started.WaitForExit();
+        }
+    }
+
+    [CollectionDefinition("Server")]
+    public class ServerTests : ICollectionFixture<Server> { }
+}
