@@ -225,7 +225,7 @@ namespace ObteRen.Remote.Tests
                 try
                 {
                     var origin = new Uri("https://localhost:8444/remote/");
-                    for (int i = 0; i < 100 && !System.Threading.Tasks.Task.Run(async () => { try { return await Wire.Api<HealthInfo>(origin, "api/health", null, null, System.Threading.CancellationToken.None) != null; } catch { return false; } }).Result; i++) { System.Threading.Thread.Sleep(200); }
+                    for (int i = 0; i < 100 && !Server.Answers(origin); i++) { System.Threading.Thread.Sleep(200); }
                     // Both windows pointed at the newer server, as its ServerUrl setting would.
                     T Open<T>(Func<T> create) where T : Form => Ui.Run(() => { var f = create(); f.GetType().GetField("origin", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(f, origin); f.Show(); return f; });
                     pair.Tech = Open(() => new TechnicianForm());
@@ -257,7 +257,8 @@ namespace ObteRen.Remote.Tests
                     int Shade(int colour) => Array.IndexOf(dark, colour) is int i && i >= 0 ? light[i] : colour;
                     Assert.Empty(before.Where(c => !now[c.Key].Equals((Shade(c.Value.Back), Shade(c.Value.Fore)))).Select(c => c.Key));
                     // None wears a colour of the dark palette that the light one replaces.
-                    Assert.Empty(now.Where(c => dark.Except(light).Any(d => d == c.Value.Back || d == c.Value.Fore)).Select(c => c.Key));
+                    var replaced = dark.Except(light).ToList();
+                    Assert.Empty(now.Where(c => replaced.Contains(c.Value.Back) || replaced.Contains(c.Value.Fore)).Select(c => c.Key));
                     Ui.Do(() => InvokeClick(form));
                     now = Ui.Run(() => Colours(form));
                     Assert.Empty(before.Where(c => !now[c.Key].Equals(c.Value)).Select(c => c.Key));
@@ -274,21 +275,17 @@ namespace ObteRen.Remote.Tests
         private static System.Collections.Generic.Dictionary<string, (int Back, int Fore)> Colours(Form form)
         {
             var all = new System.Collections.Generic.Dictionary<string, (int, int)>();
-            void Walk(Control c)
+            foreach (Control c in new Control[] { form }.Concat(Ui.Descendants(form)))
             {
                 all[c.GetType().Name + "#" + all.Count] = (c.BackColor.ToArgb(), c.ForeColor.ToArgb());
                 if (c is ListView list) { foreach (ListViewItem item in list.Items) { all["ListViewItem#" + all.Count] = (item.BackColor.ToArgb(), item.ForeColor.ToArgb()); } }
-                foreach (Control x in c.Controls) { Walk(x); }
             }
-            Walk(form);
             return all;
         }
 
         private static void InvokeClick(Form form)
         {
-            Control toggle = null;
-            void Find(Control c) { foreach (Control x in c.Controls) { if (x.GetType().Name == "SmThemeToggle") { toggle = x; } Find(x); } }
-            Find(form);
+            var toggle = Ui.Descendants(form).Single(x => x.GetType().Name == "SmThemeToggle");
             typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(toggle, new object[] { EventArgs.Empty });
         }
     }

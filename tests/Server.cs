@@ -1,8 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ObteRen.Remote.Tests
@@ -18,23 +18,25 @@ namespace ObteRen.Remote.Tests
 
         public Server()
         {
-            if (Answers()) { return; }
+            if (Answers(Wire.ConfiguredOrigin())) { return; }
             string accounts = Path.Combine(Path.GetTempPath(), "remoteplus-tests", Guid.NewGuid().ToString("N"), "accounts.json");
             Directory.CreateDirectory(Path.GetDirectoryName(accounts));
             File.Copy(Path.Combine(Pair.Repo(), "stubs", "server", "accounts.json"), accounts);
             started = Process.Start(new ProcessStartInfo("bash", "stubs/server/start.sh --AccountsFile \"" + accounts + "\"") { WorkingDirectory = Pair.Repo(), UseShellExecute = false });
-            for (int i = 0; !Answers(); i++)
+            for (int i = 0; !Answers(Wire.ConfiguredOrigin()); i++)
             {
                 if (started.HasExited || i > 300) { throw new InvalidOperationException("The stand-in server did not start."); }
                 Thread.Sleep(500);
             }
         }
 
-        private static bool Answers()
+        /// <summary>
+        /// Whether a server answers api/health at the origin.
+        /// </summary>
+        public static bool Answers(Uri origin) => Task.Run(async () =>
         {
-            try { using (var web = new WebClient()) { web.DownloadString(new Uri(Wire.ConfiguredOrigin(), "api/health")); } return true; }
-            catch (WebException) { return false; }
-        }
+            try { return await Wire.Api<HealthInfo>(origin, "api/health", null, null, CancellationToken.None) != null; } catch { return false; }
+        }).Result;
 
         public void Dispose()
         {

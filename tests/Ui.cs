@@ -98,7 +98,7 @@ namespace ObteRen.Remote.Tests
             });
         }
 
-        private static System.Collections.Generic.IEnumerable<Control> Descendants(Control c) =>
+        public static System.Collections.Generic.IEnumerable<Control> Descendants(Control c) =>
             c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
     }
 }
