@@ -102,8 +102,12 @@ namespace ObteRen.Remote.Tests
         {
             using (var pair = Pair.Joined())
             {
-                pair.Share("reqFull", "FULL CONTROL");
-                Assert.Equal("FULL CONTROL (UAC)", Ui.Text(pair.Customer, "badge"));
+                pair.Share();
+                Ui.Click(pair.Tech, "reqFull");
+                Ui.Answer("FULL CONTROL", "Yes");
+                Ui.WaitFor(() => Ui.Text(pair.Customer, "badge") == "FULL CONTROL (UAC)", "the elevated share", 40);
+                // The share that the restart replaced leaves the elevated one its tunnel and controls.
+                Assert.True(Ui.Run(() => Ui.Field<bool>(pair.Customer, "screenDesired") && Ui.Field<Control>(pair.Customer, "toggleInputBtn").Visible && Ui.Field<Control>(pair.Customer, "pauseScreen").Visible));
                 var server = Ui.Run(() => Ui.Field<Process>(Ui.Field<object>(pair.Customer, "tunnel"), "process"));
                 Assert.Equal("runas", server.StartInfo.Verb);
             }

@@ -63,6 +63,13 @@ namespace ObteRen.Remote.Tests
             var update = new byte[] { 3, 0, 0, 0, 0, 0, 1, 0, 1, 0 };
             Assert.Equal(update, filter.Process(KeyDown.Concat(Pointer).Concat(update).ToArray(), 0, 24));
             Assert.Empty(filter.BuildReleasePackets());
+            // Revoked while an allowed clipboard body is still arriving, the key is released after the body.
+            policy.AllowInput = true;
+            var cut = new byte[] { 6, 0, 0, 0, 0, 0, 0, 2, (byte)'h', (byte)'i' };
+            Assert.Equal(KeyDown.Concat(cut.Take(9)), filter.Process(KeyDown.Concat(cut).ToArray(), 0, 17));
+            policy.AllowInput = false;
+            Assert.Empty(released);
+            Assert.Equal(new byte[] { (byte)'i', 4, 0, 0, 0, 0, 0, 0xFF, 0x0D }, filter.Process(cut, 9, 1));
         }
 
         [Fact]

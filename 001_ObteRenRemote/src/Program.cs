@@ -188,13 +188,13 @@ namespace ObteRen.Remote
                 Action onRevoke=null;
                 if(policy!=null&&filter!=null)
                 {
-                    // Runs on the thread that revokes input. The write is fire-and-forget, and a
-                    // failure is dropped because the tunnel may already be closing.
+                    // Runs on the thread that revokes input. The packets are built and written under
+                    // writeLock, so they land between whole messages of the filtered stream. The
+                    // write is fire-and-forget, and a failure is dropped because the tunnel may
+                    // already be closing.
                     onRevoke=delegate{
-                        byte[] rel=filter.BuildReleasePackets();
-                        if(rel.Length==0)return;
                         _=Task.Run(async delegate{try{await writeLock.WaitAsync(linked.Token);
-                            try{await stream.WriteAsync(rel,0,rel.Length,linked.Token);}finally{writeLock.Release();}}catch{}});
+                            try{byte[] rel=filter.BuildReleasePackets();if(rel.Length>0)await stream.WriteAsync(rel,0,rel.Length,linked.Token);}finally{writeLock.Release();}}catch{}});
                     };
                     policy.InputRevoked+=onRevoke;
                 }
@@ -202,11 +202,11 @@ namespace ObteRen.Remote
                 // Only this loop sends on the socket, so it needs no lock. onBytes counts bytes
                 // before any filtering.
                 var up=Task.Run(async delegate{var buffer=new byte[32768];for(;;){int n=await stream.ReadAsync(buffer,0,buffer.Length,linked.Token);if(n==0){if(trace!=null)trace("local TCP closed");break;}if(onBytes!=null)onBytes(n);await ws.SendAsync(new ArraySegment<byte>(buffer,0,n),WebSocketMessageType.Binary,true,linked.Token);}});
-                // Filtered writes take writeLock because release packets from onRevoke may be
-                // written to the same stream at the same time. A non-binary frame throws, which
-                // ends the tunnel. A chunk that filters down to nothing writes nothing and the
-                // loop keeps reading.
-                var down=Task.Run(async delegate{var buffer=new byte[32768];for(;;){var result=await ws.ReceiveAsync(new ArraySegment<byte>(buffer),linked.Token);if(result.MessageType==WebSocketMessageType.Close){if(trace!=null)trace("remote WebSocket closed: "+result.CloseStatus);break;}if(result.MessageType!=WebSocketMessageType.Binary)throw new IOException("Invalid tunnel frame.");if(result.Count>0){if(onBytes!=null)onBytes(result.Count);if(filter!=null){byte[] filtered=filter.Process(buffer,0,result.Count);if(filtered.Length==0)continue;await writeLock.WaitAsync(linked.Token);try{await stream.WriteAsync(filtered,0,filtered.Length,linked.Token);}finally{writeLock.Release();}}else{await stream.WriteAsync(buffer,0,result.Count,linked.Token);}}}});
+                // Filtering and its write take writeLock together because release packets from
+                // onRevoke may be written to the same stream at the same time. A non-binary frame
+                // throws, which ends the tunnel. A chunk that filters down to nothing writes
+                // nothing and the loop keeps reading.
+                var down=Task.Run(async delegate{var buffer=new byte[32768];for(;;){var result=await ws.ReceiveAsync(new ArraySegment<byte>(buffer),linked.Token);if(result.MessageType==WebSocketMessageType.Close){if(trace!=null)trace("remote WebSocket closed: "+result.CloseStatus);break;}if(result.MessageType!=WebSocketMessageType.Binary)throw new IOException("Invalid tunnel frame.");if(result.Count>0){if(onBytes!=null)onBytes(result.Count);if(filter!=null){await writeLock.WaitAsync(linked.Token);try{byte[] filtered=filter.Process(buffer,0,result.Count);if(filtered.Length>0)await stream.WriteAsync(filtered,0,filtered.Length,linked.Token);}finally{writeLock.Release();}}else{await stream.WriteAsync(buffer,0,result.Count,linked.Token);}}}});
                 // The first loop to finish ends the tunnel. Awaiting its task rethrows that loop's
                 // exception, if any.
                 try{await await Task.WhenAny(up,down);}
@@ -367,7 +367,7 @@ namespace ObteRen.Remote
         private readonly RfbPolicy policy;
         private readonly List<byte> buf=new List<byte>(4096);
         private byte lastButtons;private ushort lastX,lastY;
-        private Stage stage=Stage.Version;private int skipBytes;private bool skipForward;
+        private Stage stage=Stage.Version;private int skipBytes;private bool skipForward,releasePending;
         // Guards held-key/button state against concurrent release requests.
         private readonly object stateGate=new object();
         private readonly HashSet<uint> heldKeys=new HashSet<uint>();
@@ -375,12 +375,15 @@ namespace ObteRen.Remote
         /// <summary>
         /// Each held key becomes an 8-byte key-up: 4, down flag 0, two padding bytes, then the
         /// 4-byte key. For example, key 0x0000FF0D gives 04 00 00 00 00 00 FF 0D. Pressed buttons
-        /// become one 6-byte pointer event with mask 0 at the last position.
+        /// become one 6-byte pointer event with mask 0 at the last position. While a forwarded
+        /// clipboard body is still arriving the result is empty, and Process adds the packets
+        /// right after the body.
         /// </summary>
         public byte[] BuildReleasePackets()
         {
             lock(stateGate)
             {
+                if(skipBytes>0&&skipForward){releasePending=true;return new byte[0];}
                 // An empty result tells onRevoke to write nothing.
                 if(heldKeys.Count==0&&lastButtons==0)return new byte[0];
                 var o=new List<byte>(heldKeys.Count*8+6);
@@ -404,7 +407,7 @@ namespace ObteRen.Remote
             int consumed=0;
             while(consumed<buf.Count)
             {
-                if(skipBytes>0){int n=Math.Min(skipBytes,buf.Count-consumed);if(skipForward)for(int k=0;k<n;k++)o.Add(buf[consumed+k]);consumed+=n;skipBytes-=n;continue;}
+                if(skipBytes>0){int n=Math.Min(skipBytes,buf.Count-consumed);if(skipForward)for(int k=0;k<n;k++)o.Add(buf[consumed+k]);consumed+=n;skipBytes-=n;if(skipBytes==0&&releasePending){releasePending=false;o.AddRange(BuildReleasePackets());}continue;}
                 int avail=buf.Count-consumed;
                 if(stage==Stage.Version){if(avail<12)break;for(int k=0;k<12;k++)o.Add(buf[consumed+k]);consumed+=12;stage=Stage.SecurityType;continue;}
                 // Type 1 goes straight to ClientInit. Type 2 expects a 16-byte response first. Any

@@ -353,14 +353,17 @@ public sealed class SupportForm : Form {
   screenDesired=true;
   rfbPolicy.AllowInput=true;
   toggleInputBtn.Text="Khóa chuột";toggleInputBtn.ColorA=Color.FromArgb(217,119,6);toggleInputBtn.ColorB=Color.FromArgb(180,83,9);toggleInputBtn.Visible=true;
-  screenCancel=CancellationTokenSource.CreateLinkedTokenSource(sessionCancel.Token);
-  CancellationToken ct=screenCancel.Token;
+  // The previous loop's source has been cancelled or its loop has ended, so it is released here.
+  screenCancel?.Dispose();
+  var loopCancel=screenCancel=CancellationTokenSource.CreateLinkedTokenSource(sessionCancel.Token);
+  CancellationToken ct=loopCancel.Token;
   pauseScreen.Visible=true;
   Task.Run(async()=>{
    while(!ct.IsCancellationRequested&&screenDesired){
+    DesktopTunnel attempt=null;
     try{
-     tunnel=new DesktopTunnel(ct);
-     await tunnel.Run(origin,accepted.Id,accepted.CustomerToken,true,()=>{
+     tunnel=attempt=new DesktopTunnel(ct);
+     await attempt.Run(origin,accepted.Id,accepted.CustomerToken,true,()=>{
       // This callback runs inside the background task, so UI updates go through SetBadge and
       // BeginInvoke.
       screenRunning=true;
@@ -377,14 +380,17 @@ public sealed class SupportForm : Form {
      }
     } finally {
      screenRunning=false;
-     // The tunnel is disposed after every attempt, whether it succeeded or failed.
-     if(tunnel!=null){tunnel.Dispose();tunnel=null;}
+     // The tunnel is disposed after every attempt, whether it succeeded or failed. The field is
+     // cleared only while it still holds this attempt's tunnel, since a restarted loop has its own.
+     if(attempt!=null){attempt.Dispose();Interlocked.CompareExchange(ref tunnel,null,attempt);}
     }
     if(!ct.IsCancellationRequested&&screenDesired){try{await Task.Delay(3000,ct);}catch{break;}}
    }
-   // Cleared here so a later grant can start the loop again.
-   screenDesired=false;
+   // Cleared on the UI thread so a later grant can start the loop again. A loop replaced by a
+   // restart (full control) leaves the flag and the buttons to its successor.
    if(!IsDisposed)BeginInvoke(new Action(()=>{
+    if(screenCancel!=loopCancel)return;
+    screenDesired=false;
     toggleInputBtn.Visible=false; pauseScreen.Visible=false;
     if(inSession){SetBadge("ĐANG CHAT",AiPalette.Emerald);status.Text="Đã dừng chia sẻ màn hình. Cửa sổ chat vẫn mở.";}
    }));
@@ -398,7 +404,7 @@ public sealed class SupportForm : Form {
  async Task StopScreenOnly(bool notify){
   screenDesired=false;rfbPolicy.AllowInput=false;
   var s=screenCancel;if(s!=null)try{s.Cancel();}catch{}
-  if(tunnel!=null){tunnel.Dispose();tunnel=null;}
+  tunnel?.Dispose();tunnel=null;
   toggleInputBtn.Visible=false;pauseScreen.Visible=false;
   if(notify&&inSession){ await SendControl(new ControlMessage{Type="screen_state",Active=false}); AppendChat("Hệ thống","Bạn đã dừng chia sẻ màn hình.",AiPalette.Muted,true); }
  }
@@ -412,9 +418,9 @@ public sealed class SupportForm : Form {
  }
  async Task CheckForUpdate(){
   try{HealthInfo info=await Wire.Api<HealthInfo>(origin,"api/health",null,null,lifetime.Token);
-   // Ordinal comparison means any version string that sorts after "0.5.0" character by character
-   // counts as newer.
-   if(info!=null&&!string.IsNullOrEmpty(info.version)&&string.CompareOrdinal(info.version,"0.5.0")>0)
+   // Compared as a version number, so 0.10.0 counts as newer than 0.5.0. A version that does not
+   // parse, such as one with a prerelease suffix, is not announced.
+   if(info!=null&&Version.TryParse(info.version,out Version v)&&v>new Version(0,5,0))
     AppendChat("Cập nhật","Đã có phiên bản Remote Plus "+info.version+" mới trên máy chủ (hiện tại 0.5.0).",AiPalette.Amber,true);
   }catch{}
  }
@@ -539,6 +545,6 @@ public sealed class SupportForm : Form {
  /// Synchronous and used on form close. It only cancels; the server end call happens in
  /// CleanupSession once AutoConnect unwinds.
  /// </summary>
- void StopLocal(){screenDesired=false;var s=screenCancel;if(s!=null)try{s.Cancel();}catch{}var l=sessionCancel;if(l!=null)try{l.Cancel();}catch{}if(tunnel!=null){tunnel.Dispose();tunnel=null;}}
+ void StopLocal(){screenDesired=false;var s=screenCancel;if(s!=null)try{s.Cancel();}catch{}var l=sessionCancel;if(l!=null)try{l.Cancel();}catch{}tunnel?.Dispose();tunnel=null;}
 }
 }
