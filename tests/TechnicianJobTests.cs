@@ -111,6 +111,27 @@ namespace ObteRen.Remote.Tests
         }
 
         [Fact]
+        public void T5_ARefreshThatFailsAfterTheViewerOrAnAnswerShowsInTheStatus()
+        {
+            const string Expired = "Phiên đăng nhập không hợp lệ hoặc đã hết hạn.";
+            using (var pair = Pair.Joined())
+            {
+                pair.Share();
+                // The sign-in expires; the 4-second refresh is stopped so that only the message handlers refresh.
+                Ui.Do(() => { Ui.Field<Timer>(pair.Tech, "timer").Stop(); typeof(TechnicianForm).GetField("token", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(pair.Tech, "expired"); });
+                Ui.Run(() => Ui.Field<System.Diagnostics.Process>(Ui.Field<DesktopTunnel>(pair.Tech, "tunnel"), "process")).Kill();
+                // A killed viewer may reset its connection, which the console first reports in a box.
+                Ui.WaitFor(() => { Application.OpenForms.Cast<Form>().Where(f => f.Text == "Remote Plus · Chi tiết phiên").ToList().ForEach(f => f.Close()); return Ui.Field<DesktopTunnel>(pair.Tech, "tunnel") == null && pair.TechStatus == Expired; }, "the viewer's closing refresh to fail");
+                Ui.Do(() => Ui.Field<Label>(pair.Tech, "status").Text = "");
+                Ui.WaitFor(() => pair.TechStatus == Expired, "the refresh on the restarted share to fail", 30);
+                Ui.Do(() => Ui.Field<Label>(pair.Tech, "status").Text = "");
+                Ui.Click(pair.Tech, "reqScreen");
+                Ui.WaitFor(() => pair.TechStatus == Expired, "the refresh on the customer's answer to fail");
+                Assert.DoesNotContain(Ui.Run(() => Application.OpenForms.Cast<Form>().ToList()), f => f is ThreadExceptionDialog);
+            }
+        }
+
+        [Fact]
         public void T6_ClipboardRequestIsGranted()
         {
             using (var pair = Pair.Joined())

@@ -54,6 +54,7 @@ namespace ObteRen.Remote
         /// </summary>
         private bool suppressSelection;
         private long lastBytes;
+        private double lastKbps;
         private CancellationTokenSource? controlCancel, viewerCancel;
         private ClientWebSocket? controlWs;
         private DesktopTunnel? tunnel;
@@ -841,9 +842,10 @@ namespace ObteRen.Remote
             try
             {
                 var health = await Wire.Api<HealthInfo>(origin, "api/health", null, null, lifetime.Token);
-                // A plain ordinal string comparison against the built-in "0.5.0". Any failure is
+                // Compared as a version number against the built-in "0.5.0"; a version that does not
+                // parse, such as one with a prerelease suffix, is not announced. Any failure is
                 // ignored, since this only sets a notice.
-                if (health is not null && !string.IsNullOrEmpty(health.version) && string.CompareOrdinal(health.version, "0.5.0") > 0)
+                if (health is not null && Version.TryParse(health.version, out var version) && version > new Version(0, 5, 0))
                 {
                     status.Text = "Đã có bản cập nhật Remote Plus " + health.version + " trên máy chủ (hiện tại 0.5.0).";
                 }
@@ -1174,7 +1176,7 @@ namespace ObteRen.Remote
                     AppendChat("Hệ thống", "Khách đã " + (msg.Granted ? "ĐỒNG Ý " + (msg.Scope == "full_control" ? "Full Control (Admin/UAC)" : "chia sẻ màn hình") + ". Đang mở Viewer..." : "TỪ CHỐI chia sẻ màn hình."), AiPalette.Muted, true);
                     // The refresh picks up the new ScreenActive and CustomerReady flags, which
                     // decide whether the viewer button is enabled.
-                    if (!IsDisposed) { BeginInvoke(new Action(async () => await RefreshSessions())); }
+                    if (!IsDisposed) { BeginInvoke(new Action(async () => { try { await RefreshSessions(); } catch (Exception ex) { status.Text = ex.Message; } })); }
                 }
                 else if (msg.Scope == "clipboard")
                 {
@@ -1196,7 +1198,7 @@ namespace ObteRen.Remote
                     // tick is 100 ns, so a pong 350,000 ticks later gives 35 ms. The floor of 1
                     // keeps a real sample above zero, because zero and -1 are read as "no sample".
                     lastRttMs = Math.Max(1, (int)((DateTime.UtcNow.Ticks - ticks) / TimeSpan.TicksPerMillisecond));
-                    UpdateTelemetryStatus();
+                    UpdateTelemetryStatus(false);
                 }
             }
             else if (msg.Type == "screen_state")
@@ -1208,7 +1210,7 @@ namespace ObteRen.Remote
                     // cleared before opening, so one request opens the viewer once. The session is
                     // checked again after the refresh because the user may have switched while it
                     // awaited.
-                    if (!IsDisposed) { BeginInvoke(new Action(async () => { if (activeSessionId != sessionId) { return; } await RefreshSessions(); if (autoOpenViewer && tunnel is null && activeSessionId == sessionId) { autoOpenViewer = false; await OpenViewer(sessionId); } })); }
+                    if (!IsDisposed) { BeginInvoke(new Action(async () => { if (activeSessionId != sessionId) { return; } try { await RefreshSessions(); } catch (Exception ex) { status.Text = ex.Message; return; } if (autoOpenViewer && tunnel is null && activeSessionId == sessionId) { autoOpenViewer = false; await OpenViewer(sessionId); } })); }
                 }
                 else if (msg.From == "customer")
                 {
@@ -1232,29 +1234,33 @@ namespace ObteRen.Remote
             UpdateTelemetryStatus();
         }
 
-        private void UpdateTelemetryStatus()
+        private void UpdateTelemetryStatus(bool sample = true)
         {
             if (IsDisposed) { return; }
-            if (InvokeRequired) { BeginInvoke(new Action(UpdateTelemetryStatus)); return; }
+            if (InvokeRequired) { BeginInvoke(new Action(() => UpdateTelemetryStatus(sample))); return; }
             var activeTunnel = tunnel;
             if (activeTunnel != null)
             {
                 long current = activeTunnel.BytesTransferred;
-                // Clamped at zero in case the counter is below lastBytes, as with a newly opened
-                // tunnel.
-                long delta = Math.Max(0, current - lastBytes);
-                lastBytes = current;
-                // Bytes moved since the previous call are divided by 4 s, the timer interval. For
-                // example, 409,600 bytes in one tick is 400 KB / 4 = 100 KB/s. A call triggered by
-                // a pong between ticks uses the same divisor.
-                double kbps = Math.Round(delta / 1024.0 / 4.0, 1);
-                status.Text = "Đang điều khiển" + (lastRttMs > 0 ? " · Ping " + lastRttMs + " ms" : "") + " · Lưu lượng " + kbps + " KB/s (" + Math.Round(current / 1048576.0, 2) + " MB)";
+                // Only the timer's call takes a sample. Bytes moved since the previous sample are
+                // divided by 4 s, the timer interval. For example, 409,600 bytes in one tick is
+                // 400 KB / 4 = 100 KB/s. A call triggered by a pong between ticks shows the last
+                // sample with the new ping.
+                if (sample)
+                {
+                    // Clamped at zero in case the counter is below lastBytes, as with a newly
+                    // opened tunnel.
+                    long delta = Math.Max(0, current - lastBytes);
+                    lastBytes = current;
+                    lastKbps = Math.Round(delta / 1024.0 / 4.0, 1);
+                }
+                status.Text = "Đang điều khiển" + (lastRttMs > 0 ? " · Ping " + lastRttMs + " ms" : "") + " · Lưu lượng " + lastKbps + " KB/s (" + Math.Round(current / 1048576.0, 2) + " MB)";
             }
             else
             {
                 // Reset so the first reading of the next tunnel counts from zero rather than from
                 // the old total.
-                lastBytes = 0;
+                lastBytes = 0; lastKbps = 0;
                 if (lastRttMs > 0 && activeSessionId != null) { status.Text = "Đang kết nối kênh chat · Ping " + lastRttMs + " ms"; }
             }
         }
@@ -1352,6 +1358,7 @@ namespace ObteRen.Remote
             viewerSessionId = targetId;
             var source = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             viewerCancel = source;
+            DesktopTunnel? attempt = null;
             try
             {
                 var ticket = await Wire.Api<AttachTicket>(origin, "api/sessions/" + targetId + "/attach", token, new { protocol = 4 }, source.Token);
@@ -1361,8 +1368,8 @@ namespace ObteRen.Remote
                 // If the viewer was closed or the user logged out during the ticket request, it
                 // stops here before a tunnel is created.
                 if (source.IsCancellationRequested || string.IsNullOrEmpty(token)) { return; }
-                tunnel = new DesktopTunnel(source.Token);
-                await tunnel.Run(origin, targetId, ticket.Ticket, false, () =>
+                tunnel = attempt = new DesktopTunnel(source.Token);
+                await attempt.Run(origin, targetId, ticket.Ticket, false, () =>
                 {
                     if (!IsDisposed) { BeginInvoke(new Action(() => status.Text = "Đang điều khiển · " + selected.Label + " (Clipboard: BẬT)")); }
                 }, true, false, null);
@@ -1373,7 +1380,7 @@ namespace ObteRen.Remote
             {
                 // Errors that come from CloseViewer or logout cancelling the source are not
                 // reported.
-                if (!IsDisposed && !source.IsCancellationRequested) { status.Text = "Không mở được Viewer: " + ex.Message; MessageBox.Show(this, ex.Message + (tunnel is not null ? "\r\nNhật ký: " + tunnel.TraceFile : ""), "Remote Plus · Chi tiết phiên", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+                if (!IsDisposed && !source.IsCancellationRequested) { status.Text = "Không mở được Viewer: " + ex.Message; MessageBox.Show(this, ex.Message + (attempt is not null ? "\r\nNhật ký: " + attempt.TraceFile : ""), "Remote Plus · Chi tiết phiên", MessageBoxButtons.OK, MessageBoxIcon.Information); }
             }
             finally
             {
@@ -1382,9 +1389,11 @@ namespace ObteRen.Remote
                 if (ReferenceEquals(viewerCancel, source)) { viewerCancel = null; viewerSessionId = null; }
                 try { source.Dispose(); } catch { }
                 // Run returns once the viewer closes. The tunnel field must be null again before
-                // UpdateButtons will enable the viewer button, which the refresh below does.
-                if (tunnel is not null) { try { tunnel.Dispose(); } catch { } tunnel = null; }
-                if (!IsDisposed && !string.IsNullOrEmpty(token)) { await RefreshSessions(); }
+                // UpdateButtons will enable the viewer button, which the refresh below does. It is
+                // cleared only while it still holds this attempt's tunnel, since a viewer opened
+                // after CloseViewer has its own.
+                if (attempt is not null) { try { attempt.Dispose(); } catch { } if (ReferenceEquals(tunnel, attempt)) { tunnel = null; } }
+                if (!IsDisposed && !string.IsNullOrEmpty(token)) { try { await RefreshSessions(); } catch (Exception ex) { status.Text = ex.Message; } }
             }
         }
     }
