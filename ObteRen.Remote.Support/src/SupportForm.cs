@@ -190,9 +190,9 @@ public sealed class SupportForm : Form {
    string key=ExtractStartupKey(startupArg);
    if(key.Length==6){
     KeyLookupResult lookup=await Wire.Api<KeyLookupResult>(origin,"api/keys/lookup",null,new { key },ct);
-    accepted=await Wire.Api<AcceptedSession>(origin,"api/invites/"+lookup.Invitation+"/accept",null,new { consent=true, protocol=4 },ct);
+    accepted=await Wire.Api<AcceptedSession>(origin,"api/invites/"+lookup.Invitation+"/accept",null,new { consent=true, protocol=Wire.ProtocolVersion },ct);
    } else {
-    accepted=await Wire.Api<AcceptedSession>(origin,"api/queue/join",null,new { label="Hỗ trợ "+Environment.MachineName, machine=Environment.MachineName, protocol=4 },ct);
+    accepted=await Wire.Api<AcceptedSession>(origin,"api/queue/join",null,new { label="Hỗ trợ "+Environment.MachineName, machine=Environment.MachineName, protocol=Wire.ProtocolVersion },ct);
    }
    // Only sessions using the managed tunnel are accepted. Anything else is reported as a
    // connection error.
@@ -420,8 +420,8 @@ public sealed class SupportForm : Form {
   try{HealthInfo info=await Wire.Api<HealthInfo>(origin,"api/health",null,null,lifetime.Token);
    // Compared as a version number, so 0.10.0 counts as newer than 0.5.0. A version that does not
    // parse, such as one with a prerelease suffix, is not announced.
-   if(info!=null&&Version.TryParse(info.version,out Version v)&&v>new Version(0,5,0))
-    AppendChat("Cập nhật","Đã có phiên bản Remote Plus "+info.version+" mới trên máy chủ (hiện tại 0.5.0).",AiPalette.Amber,true);
+   if(info!=null&&Version.TryParse(info.version,out Version v)&&v>new Version(Wire.AppVersion))
+    AppendChat("Cập nhật","Đã có phiên bản Remote Plus "+info.version+" mới trên máy chủ (hiện tại "+Wire.AppVersion+").",AiPalette.Amber,true);
   }catch{}
  }
  async Task SendFileToTech(){

@@ -842,12 +842,12 @@ namespace ObteRen.Remote
             try
             {
                 var health = await Wire.Api<HealthInfo>(origin, "api/health", null, null, lifetime.Token);
-                // Compared as a version number against the built-in "0.5.0"; a version that does not
-                // parse, such as one with a prerelease suffix, is not announced. Any failure is
+                // Compared as a version number against the built-in AppVersion; a version that does
+                // not parse, such as one with a prerelease suffix, is not announced. Any failure is
                 // ignored, since this only sets a notice.
-                if (health is not null && Version.TryParse(health.version, out var version) && version > new Version(0, 5, 0))
+                if (health is not null && Version.TryParse(health.version, out var version) && version > new Version(Wire.AppVersion))
                 {
-                    status.Text = "Đã có bản cập nhật Remote Plus " + health.version + " trên máy chủ (hiện tại 0.5.0).";
+                    status.Text = "Đã có bản cập nhật Remote Plus " + health.version + " trên máy chủ (hiện tại " + Wire.AppVersion + ").";
                 }
             }
             catch { }
@@ -1361,7 +1361,7 @@ namespace ObteRen.Remote
             DesktopTunnel? attempt = null;
             try
             {
-                var ticket = await Wire.Api<AttachTicket>(origin, "api/sessions/" + targetId + "/attach", token, new { protocol = 4 }, source.Token);
+                var ticket = await Wire.Api<AttachTicket>(origin, "api/sessions/" + targetId + "/attach", token, new { protocol = Wire.ProtocolVersion }, source.Token);
                 // The attach request asks for protocol 4, and only a ticket for a managed tunnel
                 // is accepted.
                 if (!ticket.ManagedTunnel) { throw new InvalidOperationException("Máy chủ chưa hỗ trợ phiên 0.4. Hãy cập nhật VPS."); }
