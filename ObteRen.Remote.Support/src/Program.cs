@@ -22,14 +22,12 @@ namespace ObteRen.Remote
     public static class Wire
     {
         public const string DefaultOrigin="https://support-host.example/remote/",AppVersion="0.5.0";public const int ProtocolVersion=4;
-        private static readonly System.Net.Http.HttpClient Client;
-        private static readonly System.Net.Http.HttpClient TransferClient;
+        private static readonly HttpClient Client;
+        private static readonly HttpClient TransferClient;
         static Wire()
         {
             Client=CreateClient();
-            var transfer=new System.Net.Http.HttpClient(new HttpClientHandler{AllowAutoRedirect=false});
-            transfer.Timeout=TimeSpan.FromMinutes(3);
-            TransferClient=transfer;
+            TransferClient=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromMinutes(3)};
         }
         public static Uri ConfiguredOrigin()
         {
@@ -39,23 +37,21 @@ namespace ObteRen.Remote
                 if(!string.IsNullOrWhiteSpace(configured))return Origin(configured.Trim());}catch{}
             return Origin(DefaultOrigin);
         }
-        static System.Net.Http.HttpClient CreateClient()
+        static HttpClient CreateClient()
         {
             // Process-wide setting. It is applied before the clients below are created and only
             // ever raises the limit.
             ServicePointManager.DefaultConnectionLimit=Math.Max(ServicePointManager.DefaultConnectionLimit,16);
             // With redirects off, a 3xx response is not a success and takes the error path.
-            var client=new System.Net.Http.HttpClient(new HttpClientHandler{AllowAutoRedirect=false});
-            client.Timeout=TimeSpan.FromSeconds(20);
-            return client;
+            return new HttpClient(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromSeconds(20)};
         }
         // Uploads a file as a plain HTTP body, bearer-authenticated; returns {FileId,Name,Size}.
-        public static async Task<FileUploadResult> UploadFile(Uri origin,string path,string token,string fileName,byte[] data,System.Threading.CancellationToken ct)
+        public static async Task<FileUploadResult> UploadFile(Uri origin,string path,string token,string fileName,byte[] data,CancellationToken ct)
         {
-            using(var req=new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post,new Uri(origin,path))){
+            using(var req=new HttpRequestMessage(HttpMethod.Post,new Uri(origin,path))){
                 if(!string.IsNullOrEmpty(token))req.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);
                 // Header-safe copy of the file name.
-                req.Headers.Add("X-File-Name",Uri.EscapeDataString(System.IO.Path.GetFileName(fileName??"file.bin")));
+                req.Headers.Add("X-File-Name",Uri.EscapeDataString(Path.GetFileName(fileName??"file.bin")));
                 req.Content=new ByteArrayContent(data);req.Content.Headers.ContentType=new MediaTypeHeaderValue("application/octet-stream");
                 using(var res=await TransferClient.SendAsync(req,ct)){
                     string text=await res.Content.ReadAsStringAsync();
@@ -70,9 +66,9 @@ namespace ObteRen.Remote
             }
         }
         // Plain HTTP download of a file.
-        public static async Task<byte[]> DownloadFile(Uri origin,string path,string token,System.Threading.CancellationToken ct)
+        public static async Task<byte[]> DownloadFile(Uri origin,string path,string token,CancellationToken ct)
         {
-            using(var req=new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get,new Uri(origin,path))){
+            using(var req=new HttpRequestMessage(HttpMethod.Get,new Uri(origin,path))){
                 if(!string.IsNullOrEmpty(token))req.Headers.Authorization=new AuthenticationHeaderValue("Bearer",token);
                 using(var res=await TransferClient.SendAsync(req,ct)){
                     if(!res.IsSuccessStatusCode)throw new InvalidOperationException("Không tải được file ("+(int)res.StatusCode+").");
@@ -90,7 +86,7 @@ namespace ObteRen.Remote
         /// </summary>
         public static string Token(){byte[] b=new byte[32];using(var rng=RandomNumberGenerator.Create())rng.GetBytes(b);return Convert.ToBase64String(b).TrimEnd('=').Replace('+','-').Replace('/','_');}
         // Six-digit key drawn from a uniformly distributed random value.
-        public static string RandomKey(){byte[] b=new byte[4];using(var rng=RandomNumberGenerator.Create()){uint value;do{rng.GetBytes(b);value=BitConverter.ToUInt32(b,0);}while(value>=4294800000u);uint d6=100000+value%900000;return d6.ToString();}}
+        public static string RandomKey(){byte[] b=new byte[4];using(var rng=RandomNumberGenerator.Create()){uint value;do{rng.GetBytes(b);value=BitConverter.ToUInt32(b,0);}while(value>=4294800000u);return (100000+value%900000).ToString();}}
         /// <summary>
         /// Only '-', space and tab are skipped, and any other non-digit rejects the input. For
         /// example, "123 456" and "12-34-56" both give "123456".
@@ -131,7 +127,7 @@ namespace ObteRen.Remote
                 throw new InvalidOperationException("Kết nối máy chủ phải dùng HTTPS.");
             return uri;
         }
-        public static async Task<T> Api<T>(Uri origin,string path,string token,object body,System.Threading.CancellationToken ct)
+        public static async Task<T> Api<T>(Uri origin,string path,string token,object body,CancellationToken ct)
         {
             // A null body means GET, and anything else is POSTed as JSON.
             var request=new HttpRequestMessage(body==null?HttpMethod.Get:HttpMethod.Post,new Uri(origin,path));

@@ -153,7 +153,7 @@ public sealed class SupportForm : Form {
   d["uptime"]=((int)up.TotalHours)+" giờ "+up.Minutes+" phút";
   return d;
  }
- [System.Runtime.InteropServices.DllImport("kernel32.dll",SetLastError=true)]
+ [DllImport("kernel32.dll",SetLastError=true)]
  static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx buffer);
  struct MemoryStatusEx{public uint Length,MemoryLoad;public ulong TotalPhys,AvailPhys,TotalPageFile,AvailPageFile,TotalVirtual,AvailVirtual,AvailExtendedVirtual;}
  /// <summary>

@@ -76,8 +76,8 @@ namespace ObteRen.Remote
         /// -1 means there is no round-trip sample yet.
         /// </summary>
         private int lastRttMs = -1;
-        private readonly System.Windows.Forms.ListView sysInfoList = new System.Windows.Forms.ListView();
-        private readonly System.Windows.Forms.ListView historyList = new System.Windows.Forms.ListView();
+        private readonly ListView sysInfoList = new ListView();
+        private readonly ListView historyList = new ListView();
         private readonly TextBox oldPassBox = new TextBox();
         private readonly TextBox newPassBox = new TextBox();
         private readonly TextBox confirmPassBox = new TextBox();
